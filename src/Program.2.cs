@@ -158,11 +158,16 @@ static class Program
         {
             try
             {
-                var f = Path.Combine(dir, n); if (File.Exists(f)) File.Copy(f, Path.Combine(InstallDir(), n), true);
+                var f = Path.Combine(dir, n); if (File.Exists(f) && !SamePath(f, Path.Combine(InstallDir(), n))) File.Copy(f, Path.Combine(InstallDir(), n), true);
             }
             catch { }
         }
     }
+
+    // Mono's File.Copy empties a file that is copied onto itself, so the installed copy skips
+    // copying its own art onto itself.
+    private static bool SamePath(string a, string b) =>
+        string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), StringComparison.OrdinalIgnoreCase);
 
     /// <summary>将图标复制到安装目录，供快捷方式使用。</summary>
     internal static void EnsureInstallIcon()
@@ -174,7 +179,7 @@ static class Program
             {
                 if (string.IsNullOrWhiteSpace(d)) continue;
                 var s = Path.Combine(d, IconFileName);
-                if (File.Exists(s))
+                if (File.Exists(s) && !SamePath(s, dst))
                 {
                     File.Copy(s, dst, true);
                     // Stop only when the copied icon is larger than 256 bytes. Otherwise try the

@@ -252,7 +252,7 @@ internal sealed class MainForm : Form
             var p = PointToClient(Cursor.Position);
             // The edge width scales with DPI and is never below 8. At 96 DPI it is 8; at 144 DPI
             // it is 144*8/96 = 12 px.
-            var edgePx = Math.Max(8, DeviceDpi * 8 / 96);
+            var edgePx = Math.Max(8, this.DeviceDpi * 8 / 96);
             bool left = p.X <= edgePx, right = p.X >= ClientSize.Width - edgePx;
             bool top = p.Y <= edgePx, bottom = p.Y >= ClientSize.Height - edgePx;
             // Corners are tested before single edges so a point inside two strips gets a diagonal
@@ -309,7 +309,7 @@ internal sealed class MainForm : Form
             {
                 // Only notifications and clipboard are granted; every other request keeps its
                 // default state.
-                if (e.PermissionKind == CoreWebView2PermissionKind.Notifications || e.PermissionKind == CoreWebView2PermissionKind.Clipboard)
+                if (e.PermissionKind == CoreWebView2PermissionKind.Notifications || e.PermissionKind == CoreWebView2PermissionKind.ClipboardRead)
                     e.State = CoreWebView2PermissionState.Allow;
             };
 

@@ -29,6 +29,9 @@ public class InstallTests
         using var installed = Process.GetProcessById(pid);
         installed.Kill();
         installed.WaitForExit();
+        // The installed copy has not emptied its art by copying it onto itself.
+        foreach (var art in new[] { "popo-chat.ico", "popo-chat.png" })
+            Assert.Equal(new FileInfo(Path.Combine(AppContext.BaseDirectory, art)).Length, new FileInfo(Path.Combine(installDir, art)).Length);
         Directory.Delete(home, true);
     }
 

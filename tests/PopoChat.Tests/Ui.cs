@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using PopoChat;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 

@@ -242,6 +242,11 @@ internal sealed class MainForm : Form
     protected override void WndProc(ref Message m)
     {
         const int WM_NCHITTEST = 0x0084;
+        const int WM_NCCALCSIZE = 0x0083;
+        // On Windows the whole window is client area, so the caption and frame styles keep system
+        // resizing and minimizing but the system draws no caption bar or frame above the custom
+        // title bar. Mono leaves both to the X window manager, which draws none for this form.
+        if (m.Msg == WM_NCCALCSIZE && m.WParam != IntPtr.Zero && Environment.OSVersion.Platform == PlatformID.Win32NT) { m.Result = IntPtr.Zero; return; }
         // Call the base first so every point away from the edges keeps the system's hit-test
         // result. Then override it for strips edgePx wide along the client edges. Skipped while
         // maximized so a window filling the work area can't be resized.
@@ -307,9 +312,9 @@ internal sealed class MainForm : Form
 
             _web.CoreWebView2.PermissionRequested += (_, e) =>
             {
-                // Only notifications and clipboard are granted; every other request keeps its
-                // default state.
-                if (e.PermissionKind == CoreWebView2PermissionKind.Notifications || e.PermissionKind == CoreWebView2PermissionKind.ClipboardRead)
+                // Only notifications and clipboard are granted, and only to the app's own pages;
+                // every other request keeps its default state.
+                if ((e.PermissionKind == CoreWebView2PermissionKind.Notifications || e.PermissionKind == CoreWebView2PermissionKind.ClipboardRead) && IsAppOrigin(e.Uri))
                     e.State = CoreWebView2PermissionState.Allow;
             };
 
@@ -345,6 +350,8 @@ internal sealed class MainForm : Form
             // 网页消息交给本地处理并回传结果
             _web.CoreWebView2.WebMessageReceived += (_, e) =>
             {
+                // Only the app's own pages may run local operations.
+                if (!IsAppOrigin(e.Source)) return;
                 try
                 {
                     var json = e.TryGetWebMessageAsString();
@@ -405,6 +412,11 @@ internal sealed class MainForm : Form
         }
         return false;
     }
+
+    // The app's own pages are https pages that IsInAppUrl keeps in the view; about, data and blob
+    // pages and other sites are not.
+    private static bool IsAppOrigin(string uri) =>
+        Uri.TryCreate(uri, UriKind.Absolute, out var u) && u.Scheme == Uri.UriSchemeHttps && IsInAppUrl(uri);
 
     private static void OpenExternal(string uri)
     {

@@ -57,14 +57,16 @@ public sealed class CoreWebView2NewWindowRequestedEventArgs(string uri) : EventA
     public bool Handled { get; set; }
 }
 
-public sealed class CoreWebView2PermissionRequestedEventArgs(CoreWebView2PermissionKind kind) : EventArgs
+public sealed class CoreWebView2PermissionRequestedEventArgs(CoreWebView2PermissionKind kind, string uri) : EventArgs
 {
+    public string Uri { get; } = uri;
     public CoreWebView2PermissionKind PermissionKind { get; } = kind;
     public CoreWebView2PermissionState State { get; set; }
 }
 
-public sealed class CoreWebView2WebMessageReceivedEventArgs(string message) : EventArgs
+public sealed class CoreWebView2WebMessageReceivedEventArgs(string message, string source) : EventArgs
 {
+    public string Source { get; } = source;
     public string WebMessageAsJson { get; } =
         "\"" + Regex.Replace(message, "[\\\\\"\\u0000-\\u001f]", m => "\\u" + ((int)m.Value[0]).ToString("x4")) + "\"";
 
@@ -146,8 +148,9 @@ public sealed class CoreWebView2
 
     // The page's side.
 
+    /// <summary>Posts from the page shown last, as only the top document's posts reach the host.</summary>
     public void PostWebMessageFromPage(string message) =>
-        WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(message));
+        WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(message, _history.LastOrDefault() ?? "about:blank"));
 
     /// <returns>Whether the host handled the request; unhandled, a real view would open a window.</returns>
     public bool RequestNewWindowFromPage(string uri)
@@ -157,9 +160,10 @@ public sealed class CoreWebView2
         return e.Handled;
     }
 
-    public CoreWebView2PermissionState RequestPermissionFromPage(CoreWebView2PermissionKind kind)
+    /// <param name="uri">The page or frame that asks.</param>
+    public CoreWebView2PermissionState RequestPermissionFromPage(CoreWebView2PermissionKind kind, string uri)
     {
-        var e = new CoreWebView2PermissionRequestedEventArgs(kind);
+        var e = new CoreWebView2PermissionRequestedEventArgs(kind, uri);
         PermissionRequested?.Invoke(this, e);
         return e.State;
     }

@@ -16,6 +16,10 @@ public class LocalOpsTests
             Assert.True((bool)reply["ok"]!);
             Assert.Equal(Program.ProductName, (string?)reply["result"]!["name"]);
             Assert.Equal("1.1.1.0", (string?)reply["result"]!["version"]);
+            // A data page may load in the view, but its posts get no local operations.
+            Ui.Load(web, () => web.Navigate("data:text/html,<p>hi</p>"));
+            web.PostWebMessageFromPage("""{"id":8,"op":"appInfo"}""");
+            Assert.Single(web.MessagesToPage);
         });
     }
 

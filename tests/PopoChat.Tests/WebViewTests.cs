@@ -40,13 +40,15 @@ public class WebViewTests
     }
 
     [Fact]
-    public void OnlyNotificationsAndClipboardAreAllowed()
+    public void OnlyNotificationsAndClipboardAreAllowedAndOnlyToTheSite()
     {
         Ui.WithWindow((_, web) =>
         {
-            Assert.Equal(CoreWebView2PermissionState.Allow, web.RequestPermissionFromPage(CoreWebView2PermissionKind.Notifications));
-            Assert.Equal(CoreWebView2PermissionState.Allow, web.RequestPermissionFromPage(CoreWebView2PermissionKind.ClipboardRead));
-            Assert.Equal(CoreWebView2PermissionState.Default, web.RequestPermissionFromPage(CoreWebView2PermissionKind.Camera));
+            Assert.Equal(CoreWebView2PermissionState.Allow, web.RequestPermissionFromPage(CoreWebView2PermissionKind.Notifications, "https://selletec.xin/chat/"));
+            Assert.Equal(CoreWebView2PermissionState.Allow, web.RequestPermissionFromPage(CoreWebView2PermissionKind.ClipboardRead, "https://selletec.xin/"));
+            Assert.Equal(CoreWebView2PermissionState.Default, web.RequestPermissionFromPage(CoreWebView2PermissionKind.Camera, "https://selletec.xin/"));
+            // A frame from another site asks.
+            Assert.Equal(CoreWebView2PermissionState.Default, web.RequestPermissionFromPage(CoreWebView2PermissionKind.ClipboardRead, "https://ads.example/"));
         });
     }
 

@@ -79,7 +79,6 @@ public sealed class CoreWebView2
 
     public CoreWebView2Settings Settings { get; } = new();
     public CoreWebView2Profile Profile { get; } = new();
-    public string DocumentTitle { get; private set; } = "";
     public bool CanGoBack => _history.Count > 1;
 
     /// <summary>Every script the host added or ran, in order.</summary>
@@ -126,8 +125,6 @@ public sealed class CoreWebView2
             html = await client.DownloadStringTaskAsync(uri);
         }
         catch (Exception) { }
-        var title = Regex.Match(html ?? "", "<title>(.*?)</title>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-        DocumentTitle = title.Success ? WebUtility.HtmlDecode(title.Groups[1].Value.Trim()) : uri;
         DocumentTitleChanged?.Invoke(this, null);
         NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(html != null));
     }

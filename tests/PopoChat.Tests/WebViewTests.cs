@@ -62,7 +62,6 @@ public class WebViewTests
             // The home page cannot load on a machine without a network.
             Assert.Equal("泡泡Chat · 无法连接，按 F5 重试", Ui.TitleText(form).Text);
             Ui.Load(web, () => web.Navigate(new Uri(page).AbsoluteUri));
-            Assert.Equal("Another title", web.DocumentTitle);
             Assert.Equal("泡泡Chat", Ui.TitleText(form).Text);
             Assert.Equal("泡泡Chat", form.Text);
         });

@@ -158,7 +158,7 @@ static class Program
         {
             try
             {
-                var f = Path.Combine(dir, n); if (File.Exists(f) && !SamePath(f, Path.Combine(InstallDir(), n))) File.Copy(f, Path.Combine(InstallDir(), n), true);
+                var f = Path.Combine(dir, n); var dst = Path.Combine(InstallDir(), n); if (File.Exists(f) && !SamePath(f, dst)) File.Copy(f, dst, true);
             }
             catch { }
         }
